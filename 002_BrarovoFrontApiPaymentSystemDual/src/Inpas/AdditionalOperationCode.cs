@@ -1,0 +1,23 @@
+namespace Brarovo.Front.Api.PaymentSystem.DualConnector.Inpas
+{
+    /// <summary>
+    /// Report and receipt-copy codes, likely sent alongside a service command operation.
+    /// </summary>
+    public enum AdditionalOperationCode
+    {
+        /// <summary>
+        /// Короткий отчет
+        /// </summary>
+        ShortReport = 20,
+
+        /// <summary>
+        /// Полный отчет
+        /// </summary>
+        FullReport = 21,
+
+        /// <summary>
+        /// Копия чека
+        /// </summary>
+        ChequeCopy = 22
+    }
+}
