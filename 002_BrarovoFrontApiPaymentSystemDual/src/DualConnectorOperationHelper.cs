@@ -126,7 +126,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.Purchase;
+                operation.Request.OperationCode = (int)InpasOperationCode.PaymentOfGoodsAndServices;
                 operation.Request.Amount = FormatSum(sum);
                 operation.Request.CurrencyCode = Settings.Default.CurrencyCode;
                 operation.Request.CardEntryMode = (int)InpasCardEntryMode.Manual;
@@ -148,7 +148,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.Purchase;
+                operation.Request.OperationCode = (int)InpasOperationCode.PaymentOfGoodsAndServices;
                 operation.Request.Amount = FormatSum(sum);
                 operation.Request.CurrencyCode = Settings.Default.CurrencyCode;
                 operation.Request.CardEntryMode = (int)InpasCardEntryMode.Manual;
@@ -173,7 +173,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.Void;
+                operation.Request.OperationCode = (int)InpasOperationCode.OperationCancellation;
                 operation.Request.Amount = operationData.Sum;
                 operation.Request.CurrencyCode = operationData.CurrencyCode;
                 operation.Request.CardEntryMode = (int)InpasCardEntryMode.Manual;
@@ -197,7 +197,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.Refund;
+                operation.Request.OperationCode = (int)InpasOperationCode.Return;
                 operation.Request.Amount = operationData.Sum;
                 operation.Request.CurrencyCode = operationData.CurrencyCode;
                 operation.Request.CardEntryMode = (int)InpasCardEntryMode.Manual;
@@ -240,7 +240,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.Service;
+                operation.Request.OperationCode = (int)InpasOperationCode.ServiceCommand;
                 operation.Request.Amount = FormatSum(sum);
                 operation.Request.CommandMode2 = (int)AdditionalOperationCode.ConfirmOrderChange;
                 // Zero reports to the terminal that the sum change on the till succeeded.
@@ -262,7 +262,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
             // than taking a new id.
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.AbortOperation;
+                operation.Request.OperationCode = (int)InpasOperationCode.EmergencyCancellation;
                 operation.Request.Amount = operationData.Sum;
                 operation.Request.CurrencyCode = operationData.CurrencyCode;
                 operation.Request.CardEntryMode = (int)InpasCardEntryMode.Manual;
@@ -286,7 +286,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
             // timeout.
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.CloseDay;
+                operation.Request.OperationCode = (int)InpasOperationCode.VerificationOfResults;
                 operation.Request.CurrencyCode = Settings.Default.CurrencyCode;
                 operation.Request.TerminalID = Settings.Default.TerminalId;
                 operation.Request.TerminalTrxID = DualConnectorData.Instance.GetNextTransactionId();
@@ -302,7 +302,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.GetServiceStatus;
+                operation.Request.OperationCode = (int)InpasOperationCode.CheckConnection;
                 operation.Request.CurrencyCode = Settings.Default.CurrencyCode;
                 operation.Request.TerminalID = Settings.Default.TerminalId;
                 operation.Request.TerminalTrxID = DualConnectorData.Instance.GetNextTransactionId();
@@ -337,7 +337,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.Service;
+                operation.Request.OperationCode = (int)InpasOperationCode.ServiceCommand;
                 operation.Request.TerminalID = Settings.Default.TerminalId;
                 operation.Request.CommandMode2 = (int)code;
                 operation.Request.TerminalTrxID = DualConnectorData.Instance.GetNextTransactionId();
@@ -390,7 +390,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.Purchase;
+                operation.Request.OperationCode = (int)InpasOperationCode.PaymentOfGoodsAndServices;
                 operation.Request.Amount = FormatSum(sum);
                 operation.Request.CurrencyCode = Settings.Default.CurrencyCode;
                 operation.Request.CardEntryMode = (int)InpasCardEntryMode.Manual;
@@ -413,7 +413,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             using (var operation = new InpasExchangeOperation())
             {
-                operation.Request.OperationCode = (int)InpasOperationCode.Refund;
+                operation.Request.OperationCode = (int)InpasOperationCode.Return;
                 operation.Request.Amount = FormatSum(sum);
                 operation.Request.CurrencyCode = Settings.Default.CurrencyCode;
                 operation.Request.CardEntryMode = (int)InpasCardEntryMode.Manual;

@@ -17,11 +17,10 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
     using Brarovo.Front.Api.Data.Payments;
     using Brarovo.Front.Api.Data.Security;
     using Brarovo.Front.Api.Exceptions;
-    using Brarovo.Front.Api.Extensions;
     using Brarovo.Front.Api.UI;
 
     [PluginLicenseModuleIdAttribute(21038318)]
-    public sealed class DualConnectorPlugin : MarshalByRefObject, IPaymentProcessor
+    public sealed class DualConnectorPlugin : MarshalByRefObject, IFrontPlugin, IPaymentProcessor
     {
         /// <summary>
         /// A null lease keeps this cross-domain object alive for as long as its AppDomain exists.

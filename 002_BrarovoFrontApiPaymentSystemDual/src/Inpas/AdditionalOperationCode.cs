@@ -18,6 +18,11 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector.Inpas
         /// <summary>
         /// Копия чека
         /// </summary>
-        ChequeCopy = 22
+        ChequeCopy = 22,
+
+        /// <summary>
+        /// Подтверждение изменения суммы заказа на кассе (ответ на запрос терминала 63/27).
+        /// </summary>
+        ConfirmOrderChange = 27
     }
 }

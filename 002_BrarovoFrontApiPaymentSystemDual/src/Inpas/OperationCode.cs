@@ -3,7 +3,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector.Inpas
     /// <summary>
     /// Операции Инпаса.
     /// </summary>
-    public enum OperationCode
+    public enum InpasOperationCode
     {
         /// <summary>
         /// Операция Оплата товаров и услуг.
