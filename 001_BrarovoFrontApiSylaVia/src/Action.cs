@@ -10,6 +10,6 @@ namespace Brarovo.Front.Api.SylaVia
   {
     public Guid id { get; set; }
     public string action { get; set; }
-    public JObject data { get; set; }
+    public JToken data { get; set; }
   }
 }

@@ -132,7 +132,7 @@ namespace Brarovo.Front.Api.SylaVia {
                                     remain = item.Value.ToString(CultureInfo.InvariantCulture)
                                 });
                             }
-                            action.data = JObject.FromObject(products);
+                            action.data = JToken.FromObject(products);
                         }
                         break;
 

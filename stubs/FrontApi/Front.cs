@@ -3,8 +3,11 @@
 // notifications, the log, the printer and the chooser work on the console.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using System.Text;
@@ -300,7 +303,12 @@ namespace Brarovo.Front.Api.Stand
         public IEntity AddOrderProductItem(decimal amount, IProduct product, IEntity order, IEntity guest)
         {
             var stub = new Entity();
-            return Record(stub, made => F.FindOrder(order).Items.Add(new ProductItem { Id = stub.Id, Product = (Product)product, Amount = amount, GuestId = guest?.Id }));
+            return Record(stub, made =>
+            {
+                if (F.Data.StopList.TryGetValue(product.Id, out var remaining) && remaining < amount)
+                    throw new InvalidOperationException($"Блюдо «{product.Name}» в стоп-листе: осталось {remaining}");
+                F.FindOrder(order).Items.Add(new ProductItem { Id = stub.Id, Product = (Product)product, Amount = amount, GuestId = guest?.Id });
+            });
         }
 
         public void ChangeOrderItemComment(string comment, IEntity order, IEntity item) =>
@@ -375,6 +383,26 @@ namespace Brarovo.Front.Api.Stand
 
         public static Front Load(string jsonFile, string dataDirectory) =>
             new Front(JsonConvert.DeserializeObject<FrontData>(File.ReadAllText(jsonFile)), dataDirectory);
+
+        /// <summary>
+        /// Gives the plug-in's settings classes the values of its own config file. Under Mono the
+        /// settings provider reads the entry assembly's config, not the AppDomain's, so the host's
+        /// part does it here.
+        /// </summary>
+        public static void ApplySettings(Assembly plugin, string configFile)
+        {
+            var config = XDocument.Load(configFile).Root.Element("applicationSettings");
+            foreach (var type in plugin.GetTypes().Where(t => typeof(ApplicationSettingsBase).IsAssignableFrom(t)))
+            {
+                var section = config?.Element(type.FullName);
+                var settings = (ApplicationSettingsBase)type.GetProperty("Default").GetValue(null);
+                foreach (var setting in section?.Elements("setting") ?? Enumerable.Empty<XElement>())
+                {
+                    var property = settings.Properties[setting.Attribute("name").Value];
+                    settings[property.Name] = TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(setting.Element("value").Value);
+                }
+            }
+        }
 
         internal Order FindOrder(IEntity order) => Data.Orders.First(o => o.Id == order.Id);
         internal ProductItem FindItem(IEntity order, IEntity item) => FindOrder(order).Items.First(i => i.Id == item.Id);

@@ -44,7 +44,9 @@ namespace FrontRunner
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             front = Front.Load(dataFile, Path.Combine(Environment.CurrentDirectory, "PluginData", Path.GetFileNameWithoutExtension(pluginFile)));
-            var type = Assembly.LoadFrom(pluginFile).GetTypes().First(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+            var assembly = Assembly.LoadFrom(pluginFile);
+            Front.ApplySettings(assembly, AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            var type = assembly.GetTypes().First(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             IFrontPlugin plugin;
             try
             {
