@@ -4,7 +4,7 @@ using Brarovo.Front.Api.PaymentSystem.DualConnector;
 using Brarovo.Front.Api.PaymentSystem.DualConnector.Inpas;
 using Xunit;
 
-namespace Brarovo.Front.Tests
+namespace FrontPluginTests
 {
     public class ReceiptTests
     {
