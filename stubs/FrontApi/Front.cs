@@ -392,11 +392,10 @@ namespace Brarovo.Front.Api.Stand
         public static void ApplySettings(Assembly plugin, string configFile)
         {
             var config = XDocument.Load(configFile).Root.Element("applicationSettings");
-            foreach (var type in plugin.GetTypes().Where(t => typeof(ApplicationSettingsBase).IsAssignableFrom(t)))
+            foreach (var section in config?.Elements() ?? Enumerable.Empty<XElement>())
             {
-                var section = config?.Element(type.FullName);
-                var settings = (ApplicationSettingsBase)type.GetProperty("Default").GetValue(null);
-                foreach (var setting in section?.Elements("setting") ?? Enumerable.Empty<XElement>())
+                var settings = (ApplicationSettingsBase)plugin.GetType(section.Name.LocalName).GetProperty("Default").GetValue(null);
+                foreach (var setting in section.Elements("setting"))
                 {
                     var property = settings.Properties[setting.Attribute("name").Value];
                     settings[property.Name] = TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(setting.Element("value").Value);

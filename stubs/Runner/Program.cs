@@ -46,10 +46,13 @@ namespace FrontRunner
             front = Front.Load(dataFile, Path.Combine(Environment.CurrentDirectory, "PluginData", Path.GetFileNameWithoutExtension(pluginFile)));
             var assembly = Assembly.LoadFrom(pluginFile);
             Front.ApplySettings(assembly, AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            var type = assembly.GetTypes().First(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+            var type = assembly.GetTypes().First(t => !t.IsAbstract && t.GetInterfaces().Contains(typeof(IFrontPlugin)));
             IFrontPlugin plugin;
             try
             {
+                // Mono compiles the constructor before the class is initialised; running the static
+                // constructor first lets a resolver that it hooks serve the constructor's references.
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(type.TypeHandle);
                 plugin = (IFrontPlugin)Activator.CreateInstance(type);
             }
             catch (TargetInvocationException ex)
