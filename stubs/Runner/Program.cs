@@ -38,16 +38,34 @@ namespace FrontRunner
     public class Session : MarshalByRefObject
     {
         Front front;
+        IFrontPlugin plugin;
+
+        public Front Front => front;
 
         public int Run(string dataFile, string pluginFile)
         {
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
-            front = Front.Load(dataFile, Path.Combine(Environment.CurrentDirectory, "PluginData", Path.GetFileNameWithoutExtension(pluginFile)));
-            var assembly = Assembly.LoadFrom(pluginFile);
-            Front.ApplySettings(assembly, AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            var error = Start(dataFile, Assembly.LoadFrom(pluginFile), AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            if (error != null)
+            {
+                Console.WriteLine($"[хост] {error}");
+                return 1;
+            }
+            Console.WriteLine("[хост] команды: help");
+            string line;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+                Execute(line);
+            Stop();
+            return 0;
+        }
+
+        /// <summary>Starts the plug-in on the front made from the data file; returns why it did not start, or null.</summary>
+        public string Start(string dataFile, Assembly assembly, string configFile)
+        {
+            front = Front.Load(dataFile, Path.Combine(Environment.CurrentDirectory, "PluginData", assembly.GetName().Name));
+            Front.ApplySettings(assembly, configFile);
             var type = assembly.GetTypes().First(t => !t.IsAbstract && t.GetInterfaces().Contains(typeof(IFrontPlugin)));
-            IFrontPlugin plugin;
             try
             {
                 // Mono compiles the constructor before the class is initialised; running the static
@@ -57,30 +75,31 @@ namespace FrontRunner
             }
             catch (TargetInvocationException ex)
             {
-                Console.WriteLine($"[хост] плагин не запущен: {ex.InnerException?.Message}");
-                return 1;
+                return $"плагин не запущен: {ex.InnerException?.Message}";
             }
             if (front.ShutdownMessage != null)
-            {
-                Console.WriteLine("[хост] плагин остановлен");
-                return 1;
-            }
-            Console.WriteLine($"[хост] плагин {type.FullName} запущен; команды: help");
-            string line;
-            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
-            {
-                try
-                {
-                    Execute(line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine($"[ошибка] {ex.Message}");
-                }
-            }
+                return "плагин остановлен";
+            Console.WriteLine($"[хост] плагин {type.FullName} запущен");
+            return null;
+        }
+
+        public void Stop()
+        {
             plugin.Dispose();
             Console.WriteLine("[хост] плагин выгружен");
-            return 0;
+        }
+
+        /// <summary>Runs one typed command; a failure is printed, not thrown.</summary>
+        public void Execute(string line)
+        {
+            try
+            {
+                Execute(line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"[ошибка] {ex.Message}");
+            }
         }
 
         static string Rest(string[] words, int from) => string.Join(" ", words.Skip(from));
