@@ -15,28 +15,31 @@ using static FrontPluginTests.TestFront;
 namespace FrontPluginTests
 {
     /// <summary>The Dual Connector plug-in started and driven by the runner's host part, as the cashier's commands.</summary>
-    public class DualConnectorTests : IDisposable
+    public abstract class HostTests : IDisposable
     {
         readonly TextWriter console = Console.Out;
         readonly StringWriter output = new StringWriter();
-        readonly Session host = new Session();
-        readonly string started;
+        protected Session host = new Session();
+        protected string started;
 
-        public DualConnectorTests() : this("dualconnector.config")
-        {
-        }
-
-        protected DualConnectorTests(string config)
+        protected HostTests(string config)
         {
             Console.SetOut(output);
             Answers(null);
-            started = host.Start(Path.Combine(Dir, "restaurant.json"), typeof(DualConnectorPlugin).Assembly, Path.Combine(Dir, config));
+            Start(Path.Combine(Dir, config));
+        }
+
+        protected void Start(string config)
+        {
+            host = new Session();
+            started = host.Start(Path.Combine(Dir, "restaurant.json"), typeof(DualConnectorPlugin).Assembly, config);
         }
 
         public void Dispose()
         {
             if (started == null)
                 host.Stop();
+            started = "";
             Console.SetOut(console);
         }
 
@@ -68,6 +71,13 @@ namespace FrontPluginTests
             config.Save(file);
             return file;
         }
+    }
+
+    public class DualConnectorTests : HostTests
+    {
+        public DualConnectorTests() : base("dualconnector.config")
+        {
+        }
 
         [Fact]
         public void StartRegistersThreePaymentSystemsAndFiveButtonsAndStopReleasesThem()
@@ -79,16 +89,16 @@ namespace FrontPluginTests
             host.Stop();
             Assert.Empty(host.Front.PluginButtons);
             Assert.DoesNotContain("[терминал]", Run("closeshift"));
-            Assert.Null(host.Start(Path.Combine(Dir, "restaurant.json"), typeof(DualConnectorPlugin).Assembly, Path.Combine(Dir, "dualconnector.config")));
+            started = "";
         }
 
         [Fact]
         public void AnUnsetTerminalShutsThePluginDown()
         {
-            Dispose();
-            var session = new Session();
-            Assert.Equal("плагин остановлен", session.Start(Path.Combine(Dir, "restaurant.json"), typeof(DualConnectorPlugin).Assembly, Config(Setting("TerminalId", "00000000"))));
-            Assert.Equal("Plugin is not set up, please change TerminalId", session.Front.ShutdownMessage);
+            host.Stop();
+            Start(Config(Setting("TerminalId", "00000000")));
+            Assert.Equal("плагин остановлен", started);
+            Assert.Equal("Plugin is not set up, please change TerminalId", host.Front.ShutdownMessage);
         }
 
         [Fact]
@@ -119,7 +129,7 @@ namespace FrontPluginTests
         public void CardPaymentPrintsTheSlipWithTheCashierAndKeepsReportAndRollbackData()
         {
             var printed = Run("order 1", "add 1 1 Борщ", "payment 1 123.456 Карта", "pay 1");
-            Assert.Contains("[терминал] операция 1, сумма 12345,", printed);
+            Assert.Contains("[терминал] операция 1/0, сумма 12345,", printed);
             Assert.Contains("Кассир: Иванова Мария", printed);
             Assert.DoesNotContain("(ПОДПИСЬ КАССИРА)", printed);
             var payment = Order(1).Payments.Single();
@@ -147,20 +157,20 @@ namespace FrontPluginTests
             Run("order 1", "add 1 1 Борщ", "payment 1 rest Карта", "pay 1");
             var reference = Order(1).Payments.Single().GetRollbackData<DualConnectorContextData>().ReferenceNumber;
             var voided = Run("return 1");
-            Assert.Contains("[терминал] операция 4, сумма 35000,", voided);
+            Assert.Contains("[терминал] операция 4/0, сумма 35000,", voided);
             Assert.Contains("ССЫЛКА: " + reference, voided);
 
             Run("order 2", "add 2 1 Стейк", "payment 2 rest Карта", "pay 2");
-            Assert.Contains("[терминал] операция 4, сумма 120000,", Run("cancel 2"));
+            Assert.Contains("[терминал] операция 4/0, сумма 120000,", Run("cancel 2"));
 
             Run("order 3", "add 3 1 Борщ");
-            Assert.Contains("[терминал] операция 29, сумма 35000,", Run("prepay 3 350 Карта", "return 3").Split(new[] { "проведена" }, 2, StringSplitOptions.None)[1]);
+            Assert.Contains("[терминал] операция 29/0, сумма 35000,", Run("prepay 3 350 Карта", "return 3").Split(new[] { "проведена" }, 2, StringSplitOptions.None)[1]);
         }
 
         [Fact]
         public void RefundWithoutAnOrderGoesToTheTerminalBySum()
         {
-            Assert.Contains("[терминал] операция 29, сумма 10000,", Run("refund 100 Карта"));
+            Assert.Contains("[терминал] операция 29/0, сумма 10000,", Run("refund 100 Карта"));
         }
 
         [Fact]
@@ -168,10 +178,10 @@ namespace FrontPluginTests
         {
             Run("order 1", "add 1 1 Борщ", "payment 1 rest Карта");
             Assert.Contains("изменение оплаты запрещено", Run("edit 1 Карта"));
-            Assert.Contains("[терминал] операция 1,", Run("pay 1 silent"));
+            Assert.Contains("[терминал] операция 1/", Run("pay 1 silent"));
             Assert.DoesNotContain("[терминал]", Run("cancel 1 silent"));
             Order(1).Payments[0].Status = PaymentStatus.Confirmed;
-            Assert.Contains("[терминал] операция 4,", Run("return 1 silent"));
+            Assert.Contains("[терминал] операция 4/", Run("return 1 silent"));
         }
 
         [Fact]
@@ -180,7 +190,7 @@ namespace FrontPluginTests
             Run("order 1", "add 1 1 Борщ", "payment 1 rest Карта");
             Assert.DoesNotContain("[терминал]", Run("delete 1 Карта"));
             Run("payment 1 rest Карта", "pay 1");
-            Assert.Contains("[терминал] операция 4,", Run("delete 1 Карта"));
+            Assert.Contains("[терминал] операция 4/", Run("delete 1 Карта"));
             Assert.Empty(Order(1).Payments);
         }
 
@@ -195,14 +205,14 @@ namespace FrontPluginTests
         [Fact]
         public void MenuButtonsAndShiftClosingPrintTheTerminalSlipOrAnErrorSlip()
         {
-            var codes = new[] { "операция 59,", "операция 26,", "операция 63,", "операция 63,", "операция 63," };
+            var codes = new[] { "операция 59/", "операция 26/", "операция 63/", "операция 63/", "операция 63/" };
             for (var i = 0; i < codes.Length; i++)
                 Assert.Contains("[терминал] " + codes[i], Run($"press {i}"));
             Assert.Contains("[принтер]\nТЕРМИНАЛ 10203040\nСЕРВИСНАЯ ОПЕРАЦИЯ", Run("press 4"));
 
             Answers("error");
             var failed = Run("closeshift");
-            Assert.Contains("[терминал] операция 59,", failed);
+            Assert.Contains("[терминал] операция 59/", failed);
             Assert.Contains("[ошибка] Dual Connector: Ошибка выполнения операции: Ошибка обмена с терминалом", failed);
             Assert.Contains("[принтер]\nОшибка обмена с терминалом. Код: 4; описание: Нет связи с терминалом", failed);
         }

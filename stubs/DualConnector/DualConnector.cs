@@ -80,7 +80,7 @@ namespace DualConnector
         public int Exchange(ref ISAPacket request, ref ISAPacket response, int timeout)
         {
             var answer = NextAnswer();
-            Console.WriteLine($"[терминал] операция {request.OperationCode}, сумма {request.Amount}, ответ клиента: {answer}");
+            Console.WriteLine($"[терминал] операция {request.OperationCode}/{request.CommandMode2}, сумма {request.Amount}, признак {request.ProcessingFlag}, данные {request.AdditionalData}, ответ клиента: {answer}");
             ErrorCode = 0;
             ErrorDescription = "";
             if (answer == "error")

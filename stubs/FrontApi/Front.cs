@@ -256,6 +256,14 @@ namespace Brarovo.Front.Api.Stand
         IEnumerable<IDiscountItem> IOrder.Discounts => Discounts;
         public IEnumerable<IAppliedDiscountItem> AppliedDiscounts => Discounts;
         IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
+
+        /// <summary>The order as it stands now, kept apart from later changes of its payments.</summary>
+        public Order Snapshot()
+        {
+            var copy = (Order)MemberwiseClone();
+            copy.Payments = Payments.ToList();
+            return copy;
+        }
     }
 
     public class User : IUser, ICredentials

@@ -144,6 +144,7 @@ namespace FrontRunner
                     order = FindOrder(w[1]);
                     var type = FindPaymentType(Rest(w, 3));
                     var sum = w[2] == "rest" ? order.ResultSum - order.Payments.Sum(p => p.Sum) : decimal.Parse(w[2]);
+                    var before = order.Snapshot();
                     var pay = front.CreateEditSession();
                     pay.AddPaymentItem(sum, null, type, order);
                     front.SubmitChanges(pay, cashier);
@@ -152,7 +153,7 @@ namespace FrontRunner
                     if (payment.IsPrepay)
                         Pay(order, payment, false);
                     else
-                        Processor(type)?.OnPaymentAdded(order, payment, cashier, front, front, front, payment);
+                        Processor(type)?.OnPaymentAdded(before, payment, cashier, front, front, front, payment);
                     break;
                 case "edit":
                     order = FindOrder(w[1]);
