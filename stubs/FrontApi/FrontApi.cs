@@ -185,7 +185,7 @@ namespace Brarovo.Front.Api.Data.Assortment
 {
     using Data.Common;
 
-    public enum ProductType { Dish, Modifier, Goods, Service }
+    public enum ProductType { Dish, Modifier }
 
     public interface IProductCategory : IEntity
     {
@@ -264,9 +264,9 @@ namespace Brarovo.Front.Api.Data.Brd
     using Data.Orders;
     using Data.Organization.Sections;
 
-    public enum ReserveStatus { New, Started, Closed }
+    public enum ReserveStatus { New, Closed }
 
-    public enum ReserveCancelReason { ClientNotAppeared, ClientRefused, Other }
+    public enum ReserveCancelReason { ClientRefused, Other }
 
     public interface IPhone
     {
@@ -301,7 +301,7 @@ namespace Brarovo.Front.Api.Data.Orders
     using Data.Organization.Sections;
     using Data.Payments;
 
-    public enum OrderStatus { New, Bill, Closed, Deleted }
+    public enum OrderStatus { New, Closed, Deleted }
 
     public interface IOrderGuest : IEntity
     {

@@ -130,7 +130,8 @@ namespace FrontRunner
                     Console.WriteLine($"[хост] заказ #{front.SubmitChanges(session, cashier).Get(stub).Number}");
                     break;
                 case "add":
-                    var product = front.Data.Products.FirstOrDefault(p => p.Name == Rest(w, 3)) ?? throw new Exception($"Нет блюда '{Rest(w, 3)}'");
+                    var name = Rest(w, 3);
+                    var product = front.Data.Products.FirstOrDefault(p => p.Name == name) ?? throw new Exception($"Нет блюда '{name}'");
                     var add = front.CreateEditSession();
                     add.AddOrderProductItem(decimal.Parse(w[2]), product, FindOrder(w[1]), null);
                     front.SubmitChanges(add, cashier);
