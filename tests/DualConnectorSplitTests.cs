@@ -40,6 +40,10 @@ namespace FrontPluginTests
             Run("order 2", "add 2 1 Морс", "add 2 1 Борщ", "payment 2 rest Карта");
             Assert.Equal("Скидка терминала 23.00 23..23; Карта 483.00 0..506", Payments(2));
 
+            Answers("discount:3135");
+            Run("order 3", "add 3 4 Морс", "add 3 1 Борщ", "payment 3 100 Наличные", "payment 3 rest Карта");
+            Assert.Equal("Наличные 100.00 0..100; Скидка терминала 84.00 84..84; Карта 790.01 0..974", Payments(3));
+
             host.Stop();
             Start(Config(Setting("UseDiscount", "True"), Setting("RoundSum", "True")));
             Answers("discount:3135");
@@ -60,7 +64,7 @@ namespace FrontPluginTests
 
             var visa = Run("order 2", "add 2 1 Стейк", "discount 2 Visa Gold", "payment 2 rest Карта");
             Assert.Contains("Пожалуйста, удалите все скидки Visa перед началом оплаты", visa);
-            Assert.Contains("[терминал] операция 1/0, сумма 114000,", visa);
+            Assert.DoesNotContain("[терминал]", visa);
             Assert.Empty(Order(2).Payments);
         }
 

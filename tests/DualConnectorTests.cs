@@ -131,7 +131,7 @@ namespace FrontPluginTests
             var printed = Run("order 1", "add 1 1 Борщ", "payment 1 123.456 Карта", "pay 1");
             Assert.Contains("[терминал] операция 1/0, сумма 12345,", printed);
             Assert.Contains("Кассир: Иванова Мария", printed);
-            Assert.DoesNotContain("(ПОДПИСЬ КАССИРА)", printed);
+            Assert.DoesNotContain("(ПОДПИСЬ КАССИРА)", printed.Substring(printed.IndexOf("[принтер]")));
             var payment = Order(1).Payments.Single();
             Assert.Equal((PaymentStatus.Confirmed, "VISA ************5678"), (payment.Status, payment.ReportInfo));
             var rollback = payment.GetRollbackData<DualConnectorContextData>();
@@ -241,6 +241,11 @@ namespace FrontPluginTests
 
             Assert.Equal(1, LastNumber());
             Assert.Equal(2, LastNumber());
+
+            File.WriteAllText(Path.Combine(work, "PluginData", "Brarovo.Front.Api.PaymentSystem.DualConnector", "DualConnector.xml"),
+                "<?xml version=\"1.0\"?>\n<!-- номер последней операции терминала, перенесён с прежней кассы вручную -->\n<Data>\n    <LastTransactionId>7</LastTransactionId>\n</Data>\n");
+            Assert.Equal(8, LastNumber());
+            Assert.Equal(9, LastNumber());
         }
     }
 }

@@ -135,9 +135,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             try
             {
-                // OpenOrCreate does not truncate, so if the new XML is shorter than the old file,
-                // trailing bytes of the old content remain after it.
-                using (Stream stream = new FileStream(GetConfigPath(), FileMode.OpenOrCreate))
+                using (Stream stream = new FileStream(GetConfigPath(), FileMode.Create))
                 {
                     var serializer = new XmlSerializer(typeof(DualConnectorData));
                     serializer.Serialize(stream, this);

@@ -324,13 +324,13 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
                 return;
             }
 
-            // A Visa discount removes the card payment item, but the terminal call below still
-            // runs.
+            // A Visa discount removes the card payment item, and the terminal is not asked.
             var visaDiscount = PluginContext.Operations.GetOrderById(order.Id).Discounts.FirstOrDefault(a => a.DiscountType.Name.ToLower().Contains("visa"));
             if (visaDiscount != null)
             {
                 PluginContext.Operations.AddErrorMessage("Пожалуйста, удалите все скидки Visa перед началом оплаты", "Dual Connector");
                 SetType(paymentItem.Type, order.Id, 0, 0, 0, operationService);
+                return;
             }
 
             try
@@ -419,12 +419,12 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
                             // part keeps the fractional remainder. For example, not_paid 1000 and
                             // a discount of 74.60 give itog 925.40 and a discount of 75.
                             sum_discount = Math.Round(sum_discount, 0);
-                            // The card part plus the discount never falls below the order total.
-                            // For example, a ResultSum of 1000 with discount 75 raises itog from
-                            // 924.60 to 925.
-                            if (itog + sum_discount < order.ResultSum)
+                            // The card part plus the discount never falls below the unpaid rest.
+                            // For example, an unpaid rest of 1000 with discount 75 raises itog
+                            // from 924.60 to 925.
+                            if (itog + sum_discount < not_paid)
                             {
-                                itog = order.ResultSum - sum_discount;
+                                itog = not_paid - sum_discount;
                             }
 
                             PluginContext.Log.Info("Discount sum: " + sum_discount.ToString());
@@ -499,7 +499,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
                     // может кидать исключение
                     session.ChangePaymentItemSum(sum, min, max, payment, order);
                 }
-                operations.SubmitChanges(session, operations.AuthenticateByPin("<PIN>"));
+                operations.SubmitChanges(session, operations.AuthenticateByPin(Properties.Settings.Default.Pin));
             }
             else
             {
@@ -510,7 +510,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
                     // The item is added first and then its sum bounds are set, so the new item
                     // gets the same min and max as a changed one.
                     session.ChangePaymentItemSum(sum, min, max, new_item, order);
-                    operations.SubmitChanges(session, operations.AuthenticateByPin("<PIN>"));
+                    operations.SubmitChanges(session, operations.AuthenticateByPin(Properties.Settings.Default.Pin));
                 }
             }
         }
@@ -550,7 +550,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
 
-            verifier.Dispose();
+            verifier?.Dispose();
         }
 
         #endregion

@@ -95,7 +95,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector.Inpas
         private void PrintObject(ISAPacket data)
         {
             try{
-            XmlSerializer xsSubmit = new XmlSerializer(typeof(ISAPacket));
+            XmlSerializer xsSubmit = new XmlSerializer(data.GetType());
             StringBuilder sb = new StringBuilder();
 
             xsSubmit.Serialize(new StringWriter(sb), data);

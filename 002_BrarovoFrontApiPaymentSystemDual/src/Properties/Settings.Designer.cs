@@ -125,5 +125,10 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector.Properties {
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("000000")]
         public string CashierPassword => (string)this["CashierPassword"];
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<PIN>")]
+        public string Pin => (string)this["Pin"];
     }
 }
