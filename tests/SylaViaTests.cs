@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
 using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Orders;
@@ -62,6 +65,48 @@ namespace FrontPluginTests
         }
 
         [Fact]
+        public void AReserveChangedInTheFrontWhileAPollIsUnderwayIsPostedAfterIt()
+        {
+            plugin.Dispose();
+            var posted = new List<string>();
+            var polling = new ManualResetEventSlim();
+            using (var listener = new HttpListener { Prefixes = { "http://127.0.0.1:8085/" } })
+            {
+                listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            var context = listener.GetContext();
+                            if (context.Request.HttpMethod == "POST")
+                                lock (posted)
+                                    posted.Add(new StreamReader(context.Request.InputStream).ReadToEnd());
+                            else if (!polling.IsSet)
+                            {
+                                polling.Set();
+                                Thread.Sleep(1000);
+                            }
+                            var body = Encoding.UTF8.GetBytes("{\"success\":true,\"actions\":[]}");
+                            context.Response.OutputStream.Write(body, 0, body.Length);
+                            context.Response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+                using (new SylaVia())
+                {
+                    Assert.True(polling.Wait(10000));
+                    front.NotifyReserveChanged(front.Data.Reserves[0]);
+                    Assert.True(WaitFor(() => { lock (posted) return posted.Any(p => p.Contains("reserveChanged")); }));
+                }
+            }
+        }
+
+        [Fact]
         public void MenuIsATreeOfActiveDishesWithModifiersAndEmptyGroupsPruned()
         {
             var menu = Run("getMenu");
@@ -95,6 +140,10 @@ namespace FrontPluginTests
             var answer = plugin.HandleAction(new RequestAction { id = Guid.NewGuid(), action = "getReserves" });
             Assert.Equal("sendReserves", answer.action);
             Assert.Equal(Reserve(1), (Guid)answer.data["reserves"].Single()["iiko_reserve_id"]);
+            Assert.Equal("+79001234567", (string)answer.data["reserves"].Single()["phone"]);
+
+            front.Data.Clients[0].Phones.ForEach(p => p.IsMain = false);
+            Assert.Null((string)Run("getReserves")["reserves"].Single()["phone"]);
 
             front.Data.Reserves[0].Status = ReserveStatus.Closed;
             answer = plugin.HandleAction(new RequestAction { id = Guid.NewGuid(), action = "getReserves" });
@@ -166,6 +215,10 @@ namespace FrontPluginTests
         {
             Run("sendOrder", new { table = Table(1), customer = "Гость", discount_card = "0000", items = new[] { new { id = Product(1), amount = 1 } } });
             Assert.Empty(front.Data.Orders.Single().Discounts);
+
+            var kept = plugin.HandleAction(new RequestAction { id = Guid.NewGuid(), action = "sendOrder", data = JObject.FromObject(new { id = front.Data.Orders[0].Id, items = new[] { new { id = Product(3), amount = 1 } } }) });
+            Assert.False(kept.success);
+            Assert.Equal((OrderStatus.New, 1), (front.Data.Orders[0].Status, front.Data.Orders[0].Items.Count));
 
             var failed = plugin.HandleAction(new RequestAction { id = Guid.NewGuid(), action = "sendOrder", data = JObject.FromObject(new { table = Table(2), items = new[] { new { id = Product(3), amount = 1 } } }) });
             Assert.False(failed.success);

@@ -14,16 +14,16 @@ namespace Brarovo.Front.Api.SylaVia
         public static Reserve ToReserve(this V5.Data.Brd.IReserve a)
         {
             V5.PluginContext.Log.Info(JsonConvert.SerializeObject(a));
-            // Phone needs a client with a main phone, and section needs at least one table that
-            // belongs to some restaurant section. Otherwise the lookup fails here, whereas a
-            // missing order or client name gives null or an empty name instead.
+            // Without a client, a main phone or a table in some restaurant section, phone is null
+            // and section is Guid.Empty; a missing order or client name gives null or an empty
+            // name.
             return new Reserve
             {
                 iiko_reserve_id = a.Id,
                 comment = a.Comment,
                 duration = a.Duration,
                 guest_count = a.GuestsCount,
-                phone = a.Client.Phones.FirstOrDefault(b => b.IsMain).Value,
+                phone = a.Client?.Phones.FirstOrDefault(b => b.IsMain)?.Value,
                 remind = a.ShouldRemind,
                 started_time = a.EstimatedStartTime,
                 tables = a.Tables.Select(b => new Table
@@ -31,7 +31,7 @@ namespace Brarovo.Front.Api.SylaVia
                     id = b.Id,
                     number = b.Number
                 }).ToList(),
-                section = V5.PluginContext.Operations.GetRestaurantSections().FirstOrDefault(b => b.Tables.FirstOrDefault(c => c.Id == a.Tables.FirstOrDefault().Id) != null).Id,
+                section = V5.PluginContext.Operations.GetRestaurantSections().FirstOrDefault(b => b.Tables.FirstOrDefault(c => c.Id == a.Tables.FirstOrDefault()?.Id) != null)?.Id ?? Guid.Empty,
                 state = a.Status,
                 order = a.Order?.ToReserveOrder(),
                 client_name = a.Client?.Name ?? ""

@@ -35,6 +35,7 @@ namespace Brarovo.Front.Api.SylaVia
             // Subscriptions are released first so no more changes are posted, then the polling
             // loop is told to stop.
             source.Cancel();
+            wc.Dispose();
         }
 
         CancellationTokenSource source = new CancellationTokenSource();
@@ -104,7 +105,7 @@ namespace Brarovo.Front.Api.SylaVia
                             foreach (var stl in stoplist)
                                 stop_list.Add(new { id = stl.Key?.Id.ToString() ?? "", amount = stl.Value.ToString(CultureInfo.InvariantCulture) });
 
-                            result.data = JObject.FromObject(stop_list);
+                            result.data = JToken.FromObject(stop_list);
                         }
                         break;
                     case "getTables":
@@ -167,7 +168,7 @@ namespace Brarovo.Front.Api.SylaVia
                         // whose ids appear in reserve.tables are taken, so unknown ids are dropped
                         // silently.
                         if (reserve.iiko_reserve_id == null || reserve.iiko_reserve_id == Guid.Empty)
-                            iiko_reserve = PluginContext.Operations.CreateReserve(reserve.started_time, client, PluginContext.Operations.GetTables().Where(a => reserve.tables.Exists(b => b.id == a.Id)).ToList(), PluginContext.Operations.AuthenticateByPin(Brarovo.Front.Api.SylaVia.Properties.Settings.Default.pin_code));
+                            iiko_reserve = PluginContext.Operations.CreateReserve(reserve.started_time, client, PluginContext.Operations.GetTables().Where(a => reserve.tables?.Exists(b => b.id == a.Id) == true).ToList(), PluginContext.Operations.AuthenticateByPin(Brarovo.Front.Api.SylaVia.Properties.Settings.Default.pin_code));
                         else
                         {
                             // Each change below is followed by a fresh GetReserveById, because the
@@ -333,9 +334,9 @@ namespace Brarovo.Front.Api.SylaVia
             }
             try
             {
-                // Items and the discount are applied in one try; any failure deletes the order,
-                // including one that already existed, and rethrows so the command is reported as
-                // failed.
+                // Items and the discount are applied in one try; any failure deletes an order
+                // created above, keeps one that already existed, and rethrows so the command is
+                // reported as failed.
                 PluginContext.Operations.SubmitChanges(PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.pin_code), session);
                 if (!string.IsNullOrEmpty(order.discount_card))
                 {
@@ -350,7 +351,8 @@ namespace Brarovo.Front.Api.SylaVia
             } catch (Exception e)
             {
                 PluginContext.Log.Error(e.ToString());
-                PluginContext.Operations.DeleteOrder(PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.pin_code), PluginContext.Operations.GetOrderById(result_order.Id));
+                if (order.id == null)
+                    PluginContext.Operations.DeleteOrder(PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.pin_code), PluginContext.Operations.GetOrderById(result_order.Id));
                 throw new Exception("Невозможно создать заказ. Описание ошибки: " + e.ToString());
             }
             var final_order = PluginContext.Operations.GetOrderById(result_order.Id);
@@ -522,10 +524,11 @@ namespace Brarovo.Front.Api.SylaVia
                 try
                 {
                     PluginContext.Log.Info(url.ToString());
-                    // The same WebClient is used by SendActions under lock_obj, but this download
-                    // is not inside that lock, so a reserve-change callback can overlap a poll on
-                    // one client instance.
-                    string response = wc.DownloadString(url);
+                    // The same WebClient is used by SendActions under lock_obj, so the download
+                    // takes that lock too.
+                    string response;
+                    lock (lock_obj)
+                        response = wc.DownloadString(url);
                     PluginContext.Log.Info(response);
 
                     var req = JsonConvert.DeserializeObject<Response>(response);

@@ -42,6 +42,7 @@ namespace Brarovo.Front.Api.SylaVia {
                 subscription.Dispose();
             }
             source.Cancel();
+            wc.Dispose();
         }
 
         private readonly Stack<IDisposable> subscriptions = new Stack<IDisposable>();
@@ -194,7 +195,7 @@ namespace Brarovo.Front.Api.SylaVia {
                         // A missing or empty iiko_reserve_id means create a new reserve; any other
                         // id must resolve to an existing one or the command fails.
                         if(!reserve.iiko_reserve_id.HasValue || reserve.iiko_reserve_id == Guid.Empty) {
-                            ir = PluginContext.Operations.CreateReserve(reserve.started_time, ReserveActivityType, client, PluginContext.Operations.GetTables().Where(a => reserve.tables.Exists(b => b.id == a.Id)).ToList(), credentials, Guid.NewGuid());
+                            ir = PluginContext.Operations.CreateReserve(reserve.started_time, ReserveActivityType, client, PluginContext.Operations.GetTables().Where(a => reserve.tables?.Exists(b => b.id == a.Id) == true).ToList(), credentials, Guid.NewGuid());
                         } else {
                             ir = PluginContext.Operations.TryGetReserveById(reserve.iiko_reserve_id.Value);
                             if(ir == null)
@@ -334,9 +335,9 @@ namespace Brarovo.Front.Api.SylaVia {
                 }
             }
 
-            // Any failure while submitting items or applying the card deletes the order and
-            // rethrows with the full exception text. This includes an order that was passed in by
-            // id as well as one created above.
+            // Any failure while submitting items or applying the card deletes an order created
+            // above and rethrows with the full exception text. An order that was passed in by id
+            // is kept.
             try {
                 PluginContext.Operations.SubmitChanges(session, credentials);
                 if(!string.IsNullOrEmpty(order.discount_card)) {
@@ -353,7 +354,8 @@ namespace Brarovo.Front.Api.SylaVia {
                 }
             } catch (Exception ex) {
                 _logger.ErrorOrder($"Error on submit order changes", actual_order, ex);
-                PluginContext.Operations.DeleteOrder(PluginContext.Operations.GetOrderById(actual_order.Id), credentials);
+                if(!order.id.HasValue)
+                    PluginContext.Operations.DeleteOrder(PluginContext.Operations.GetOrderById(actual_order.Id), credentials);
                 throw new Exception($"Невозможно создать заказ. Описание ошибки: {ex.ToString()}");
             }
 
@@ -503,7 +505,10 @@ namespace Brarovo.Front.Api.SylaVia {
                 token.ThrowIfCancellationRequested();
                 try {
                     _logger.Info($"GET to URL: {url}");
-                    string responseString = wc.DownloadString(url);
+                    string responseString;
+                    lock(lock_obj) {
+                        responseString = wc.DownloadString(url);
+                    }
                     _logger.Info($"Response: {responseString}");
                     var resp = JsonConvert.DeserializeObject<Response>(responseString);
                     // Only a body with success == true is processed. An empty body deserializes to
@@ -545,7 +550,7 @@ namespace Brarovo.Front.Api.SylaVia {
         /// </summary>
         public void SendActions(List<Action> actions) {
             // Both the polling loop and the reserve watcher post through this method, and the lock
-            // keeps their POSTs from overlapping.
+            // keeps their POSTs from overlapping each other and the poll's GET.
             lock(lock_obj) {
                 if(actions.Count > 0) {
                     try {
