@@ -222,6 +222,7 @@ namespace FrontPluginTests
         {
             var work = Path.Combine(Dir, "runs", Guid.NewGuid().ToString());
             Directory.CreateDirectory(work);
+            var file = Path.Combine(work, "PluginData", "Brarovo.Front.Api.PaymentSystem.DualConnector", "DualConnector.xml");
             int LastNumber()
             {
                 var start = new ProcessStartInfo("mono", $"\"{Path.Combine(Dir, "FrontRunner.exe")}\" \"{Path.Combine(Dir, "restaurant.json")}\" \"{Path.Combine(Dir, "Brarovo.Front.Api.PaymentSystem.DualConnector.dll")}\" \"{Path.Combine(Dir, "dualconnector.config")}\"")
@@ -234,15 +235,15 @@ namespace FrontPluginTests
                     runner.StandardInput.WriteLine("quit");
                     var printed = runner.StandardOutput.ReadToEnd();
                     runner.WaitForExit();
-                    Assert.True(File.Exists(Path.Combine(work, "PluginData", "Brarovo.Front.Api.PaymentSystem.DualConnector", "DualConnector.xml")), printed);
+                    Assert.True(File.Exists(file), printed);
                 }
-                return (int)XDocument.Load(Path.Combine(work, "PluginData", "Brarovo.Front.Api.PaymentSystem.DualConnector", "DualConnector.xml")).Root.Element("LastTransactionId");
+                return (int)XDocument.Load(file).Root.Element("LastTransactionId");
             }
 
             Assert.Equal(1, LastNumber());
             Assert.Equal(2, LastNumber());
 
-            File.WriteAllText(Path.Combine(work, "PluginData", "Brarovo.Front.Api.PaymentSystem.DualConnector", "DualConnector.xml"),
+            File.WriteAllText(file,
                 "<?xml version=\"1.0\"?>\n<!-- номер последней операции терминала, перенесён с прежней кассы вручную -->\n<Data>\n    <LastTransactionId>7</LastTransactionId>\n</Data>\n");
             Assert.Equal(8, LastNumber());
             Assert.Equal(9, LastNumber());
