@@ -46,11 +46,13 @@ namespace FrontPluginTests
             {
                 using (var started = new SylaVia())
                 {
-                    Assert.True(WaitFor(() => service.Posted.Count >= 2));
+                    // A plug-in disposed by an earlier line may still post its start-up answers, so the
+                    // polled answers are found by their content rather than by their place.
+                    Assert.True(WaitFor(() => service.Posted.Any(p => p.Contains("sendReserves"))));
                     var init = JObject.Parse(service.Posted[0]);
                     Assert.Equal("1", (string)init["restaurant_id"]);
                     Assert.Equal(new[] { "sendTables", null, null }, init["actions"].Select(a => (string)a["action"]));
-                    Assert.Equal(new[] { "sendReserves", "sendTables" }, JObject.Parse(service.Posted[1])["actions"].Select(a => (string)a["action"]));
+                    Assert.Equal(new[] { "sendReserves", "sendTables" }, JObject.Parse(service.Posted.Single(p => p.Contains("sendReserves")))["actions"].Select(a => (string)a["action"]));
 
                     front.Data.Reserves[0].Comment = "Изменено в фронте";
                     front.NotifyReserveChanged(front.Data.Reserves[0]);
