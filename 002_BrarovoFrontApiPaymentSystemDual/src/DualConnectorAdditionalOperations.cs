@@ -19,19 +19,17 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
 
         public DualConnectorAdditionalOperations()
         {
-            var d = new CompositeDisposable();
+            disposable = new CompositeDisposable();
             // Menu handlers receive the printer as Item2. The CafeSessionClosing notification
             // below passes it as Item1.
-            d.Add(PluginContext.Operations.AddButtonToPluginsMenu(DualConnectorLocalResources.VerifyButtonTitle, v => DoOperation(v.Item2, DualConnectorOperationHelper.Verify))); 
-            d.Add(PluginContext.Operations.AddButtonToPluginsMenu(DualConnectorLocalResources.CheckButtonTitle, v => DoOperation(v.Item2, DualConnectorOperationHelper.CheckConnection)));
-            d.Add(PluginContext.Operations.AddButtonToPluginsMenu(DualConnectorLocalResources.ShortReportButtonTitle, v => DoOperation(v.Item2, DualConnectorOperationHelper.ShortReport)));
-            d.Add(PluginContext.Operations.AddButtonToPluginsMenu(DualConnectorLocalResources.FullReportButtonTitle, v => DoOperation(v.Item2, DualConnectorOperationHelper.FullReport)));
-            d.Add(PluginContext.Operations.AddButtonToPluginsMenu(DualConnectorLocalResources.ChequeCopyButtonTitle, v => DoOperation(v.Item2, DualConnectorOperationHelper.ChequeCopy)));
+            disposable.Add(PluginContext.Operations.AddButtonToPluginsMenu(DualConnectorLocalResources.VerifyButtonTitle, v => DoOperation(v.Item2, DualConnectorOperationHelper.Verify))); 
+            disposable.Add(PluginContext.Operations.AddButtonToPluginsMenu(DualConnectorLocalResources.CheckButtonTitle, v => DoOperation(v.Item2, DualConnectorOperationHelper.CheckConnection)));
+            disposable.Add(PluginContext.Operations.AddButtonToPluginsMenu(DualConnectorLocalResources.ShortReportButtonTitle, v => DoOperation(v.Item2, DualConnectorOperationHelper.ShortReport)));
+            disposable.Add(PluginContext.Operations.AddButtonToPluginsMenu(DualConnectorLocalResources.FullReportButtonTitle, v => DoOperation(v.Item2, DualConnectorOperationHelper.FullReport)));
+            disposable.Add(PluginContext.Operations.AddButtonToPluginsMenu(DualConnectorLocalResources.ChequeCopyButtonTitle, v => DoOperation(v.Item2, DualConnectorOperationHelper.ChequeCopy)));
             // Reconciliation runs automatically each time the shift closes, through the same path
             // as the menu button.
-            d.Add(PluginContext.Notifications.CafeSessionClosing.Subscribe(printer => DoOperation(printer.Item1, DualConnectorOperationHelper.Verify)));
-
-            disposable = d;
+            disposable.Add(PluginContext.Notifications.CafeSessionClosing.Subscribe(v => DoOperation(v.Item1, DualConnectorOperationHelper.Verify)));
         }
 
         /// <summary>

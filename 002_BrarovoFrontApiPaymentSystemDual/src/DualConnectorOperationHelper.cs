@@ -101,7 +101,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
                 CardHolder = operationData.CardHolder,
                 CardType = operationData.CardType,
                 CommandMode2 = operation.Response.CommandMode2,
-                ReponseOperationCode = operation.Response.OperationCode,
+                ResponseOperationCode = operation.Response.OperationCode,
                 AdditionalData = operation.Response.AdditionalData
             }
             ,new DualConnectorCheque(operationData.Receipt1, operationData.Receipt2)

@@ -99,7 +99,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         }
 
         private const int ModuleId = 21038318;
-        private readonly IDisposable verifier;
+        private readonly IDisposable additionalOperations;
         private Stopwatch timer;
         private Inpas.OperationData operation;
         const string DualConnectorLibraryNamePart = "DualConnector,";
@@ -136,7 +136,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
 
             RegisterPaymentSystem();
 
-            verifier = new DualConnectorAdditionalOperations();
+            additionalOperations = new DualConnectorAdditionalOperations();
 
             PluginContext.Log.Info("End plugin initialization");
         }
@@ -144,14 +144,14 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         private void RegisterPaymentSystem()
         {
             DiscountSystem = new DualConnectorDiscount();
-            var externalCommand = new DualConnectorSBP();
+            var sbpSystem = new DualConnectorSBP();
             var paymentSystemName = Properties.Settings.Default.PaymentSystemName;
 
             try
             {
                 PluginContext.Operations.RegisterPaymentSystem(this, true);
                 PluginContext.Operations.RegisterPaymentSystem(DiscountSystem);
-                PluginContext.Operations.RegisterPaymentSystem(externalCommand);
+                PluginContext.Operations.RegisterPaymentSystem(sbpSystem);
             }
             catch (PaymentSystemRegistrationException ex)
             {
@@ -242,16 +242,16 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
 
                     CompleteOperation(result, printer, cashier);
 
-                    result.Item1.TextResponse = "";
-                    context.SetInfoForReports(result.Item1.CardNumber, result.Item1.CardType);
+                    result.operationData.TextResponse = "";
+                    context.SetInfoForReports(result.operationData.CardNumber, result.operationData.CardType);
                     context.SetRollbackData(new DualConnectorContextData
                     {
-                        AuthorizationCode = result.Item1.AuthorizationCode,
-                        CurrencyCode = result.Item1.CurrencyCode,
-                        OriginalOperationCode = result.Item1.OriginalOperationCode,
-                        ReferenceNumber = result.Item1.ReferenceNumber,
-                        Sum = result.Item1.Sum,
-                        TerminalId = result.Item1.TerminalId
+                        AuthorizationCode = result.operationData.AuthorizationCode,
+                        CurrencyCode = result.operationData.CurrencyCode,
+                        OriginalOperationCode = result.operationData.OriginalOperationCode,
+                        ReferenceNumber = result.operationData.ReferenceNumber,
+                        Sum = result.operationData.Sum,
+                        TerminalId = result.operationData.TerminalId
                     });
                 }
                 else
@@ -260,16 +260,16 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
 
                     CompleteOperation(result, printer, cashier);
 
-                    result.Item1.TextResponse = "";
-                    context.SetInfoForReports(result.Item1.CardNumber, result.Item1.CardType);
+                    result.operationData.TextResponse = "";
+                    context.SetInfoForReports(result.operationData.CardNumber, result.operationData.CardType);
                     context.SetRollbackData(new DualConnectorContextData
                     {
-                        AuthorizationCode = result.Item1.AuthorizationCode,
-                        CurrencyCode = result.Item1.CurrencyCode,
-                        OriginalOperationCode = result.Item1.OriginalOperationCode,
-                        ReferenceNumber = result.Item1.ReferenceNumber,
-                        Sum = result.Item1.Sum,
-                        TerminalId = result.Item1.TerminalId
+                        AuthorizationCode = result.operationData.AuthorizationCode,
+                        CurrencyCode = result.operationData.CurrencyCode,
+                        OriginalOperationCode = result.operationData.OriginalOperationCode,
+                        ReferenceNumber = result.operationData.ReferenceNumber,
+                        Sum = result.operationData.Sum,
+                        TerminalId = result.operationData.TerminalId
                     });
                 }
                 // Магическое число костыль, чтобы система не путалась при проведении нескольких оплат подряд.
@@ -339,23 +339,23 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
                 // item's own sum.
                 var result = DualConnectorOperationHelper.PayOut(order.ResultSum - order.Payments.Sum(a => a.Sum));
 
-                 operation = result.Item1;
+                 operation = result.operationData;
                  timer?.Stop();
                  timer = new Stopwatch();
                  timer.Start();
 
-                PluginContext.Log.Info("result : " + result.Item1.Status.ToString());
-                PluginContext.Log.InfoFormat("OperationCode {0} CommandMode {1} Data {2}", result.Item1.ReponseOperationCode, result.Item1.CommandMode2, result.Item1.AdditionalData);
+                PluginContext.Log.Info("result : " + result.operationData.Status.ToString());
+                PluginContext.Log.InfoFormat("OperationCode {0} CommandMode {1} Data {2}", result.operationData.ResponseOperationCode, result.operationData.CommandMode2, result.operationData.AdditionalData);
 
                 // Only this response code and command mode pair leads to the discount split. Any
                 // other result removes the card payment item and warns that the operation was
                 // cancelled.
-                if (result.Item1.ReponseOperationCode == 63 && result.Item1.CommandMode2 == 27)
+                if (result.operationData.ResponseOperationCode == (int)Inpas.InpasOperationCode.ServiceCommand && result.operationData.CommandMode2 == (int)Inpas.AdditionalOperationCode.ConfirmOrderChange)
                 {
                     // This takes the last four characters of AdditionalData. If the string is
                     // shorter, or the parse below meets non-digits, the exception is caught at the
                     // end of this method and the payment item is removed.
-                    var data = result.Item1.AdditionalData.Substring(result.Item1.AdditionalData.Length - 4);
+                    var data = result.operationData.AdditionalData.Substring(result.operationData.AdditionalData.Length - 4);
                     PluginContext.Log.Info(data);
                     var second_digit = int.Parse(data.Substring(0,2));
                     var first_digit = int.Parse(data.Substring(2));
@@ -391,13 +391,13 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
                             PluginContext.Log.Info(m.Value);
                             PluginContext.Log.Info(m.Groups[2].Value);
                             // For example, a group of "15" gives 0.15.
-                            var percent = decimal.Parse(m.Groups[2].Value.ToString())/ 100;
+                            var percent = decimal.Parse(m.Groups[2].Value)/ 100;
                             PluginContext.Log.Info(percent.ToString());
                             var not_paid = order.ResultSum - order.Payments.Sum(a => a.Sum);
                             // This is the unpaid share of the order. A ResultSum of zero throws
                             // here, and the general catch removes the payment item.
                             var paid_percent = not_paid / order.ResultSum;
-                            var sum_discount = (decimal)0;
+                            var sum_discount = 0m;
 
                             foreach (var orderItem in order.Items.Where(a => a is IOrderProductItem).Where(a => !a.Deleted).Select(a => a as IOrderProductItem))
                             {
@@ -525,11 +525,11 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         /// A slip printing failure is only logged. The terminal result is still checked afterwards,
         /// so a print error never hides a failed operation.
         /// </summary>
-        public static void CompleteOperation((Inpas.OperationData, DualConnectorCheque) result, IReceiptPrinter printer, IUser cashier)
+        public static void CompleteOperation((Inpas.OperationData operationData, DualConnectorCheque cheque) result, IReceiptPrinter printer, IUser cashier)
         {
             try
             {
-                var doc = result.Item2.GetMarkup(cashier);
+                var doc = result.cheque.GetMarkup(cashier);
                 if (doc != null)
                 {
                     printer.Print(new ReceiptSlip { Doc = doc });
@@ -540,7 +540,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
                 PluginContext.Log.Error(e.ToString());
             }
 
-            DualConnectorOperationHelper.CheckOperationResult(result.Item1);
+            DualConnectorOperationHelper.CheckOperationResult(result.operationData);
         }
         #endregion
 
@@ -550,7 +550,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector
         {
             AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
 
-            verifier?.Dispose();
+            additionalOperations?.Dispose();
         }
 
         #endregion

@@ -1,7 +1,7 @@
 namespace Brarovo.Front.Api.PaymentSystem.DualConnector.Inpas
 {
     /// <summary>
-    /// Report and receipt-copy codes, likely sent alongside a service command operation.
+    /// Sub-command codes sent in CommandMode2 with the service command operation.
     /// </summary>
     public enum AdditionalOperationCode
     {

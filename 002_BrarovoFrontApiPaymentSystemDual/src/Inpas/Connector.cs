@@ -222,7 +222,7 @@ namespace Brarovo.Front.Api.PaymentSystem.DualConnector.Inpas
 
         public int CommandMode2 { get; set; }
 
-        public int ReponseOperationCode { get; set; }
+        public int ResponseOperationCode { get; set; }
 
         public string AdditionalData { get; set; }
 
