@@ -11,30 +11,30 @@ namespace Brarovo.Front.Api.SylaVia
         /// Turns a front reservation into a transfer object. The whole source reservation is
         /// written to the log first.
         /// </summary>
-        public static Reserve ToReserve(this V5.Data.Brd.IReserve a)
+        public static Reserve ToReserve(this V5.Data.Brd.IReserve reserve)
         {
-            V5.PluginContext.Log.Info(JsonConvert.SerializeObject(a));
+            V5.PluginContext.Log.Info(JsonConvert.SerializeObject(reserve));
             // Without a client, a main phone or a table in some restaurant section, phone is null
             // and section is Guid.Empty; a missing order or client name gives null or an empty
             // name.
             return new Reserve
             {
-                iiko_reserve_id = a.Id,
-                comment = a.Comment,
-                duration = a.Duration,
-                guest_count = a.GuestsCount,
-                phone = a.Client?.Phones.FirstOrDefault(b => b.IsMain)?.Value,
-                remind = a.ShouldRemind,
-                started_time = a.EstimatedStartTime,
-                tables = a.Tables.Select(b => new Table
+                iiko_reserve_id = reserve.Id,
+                comment = reserve.Comment,
+                duration = reserve.Duration,
+                guest_count = reserve.GuestsCount,
+                phone = reserve.Client?.Phones.FirstOrDefault(b => b.IsMain)?.Value,
+                remind = reserve.ShouldRemind,
+                started_time = reserve.EstimatedStartTime,
+                tables = reserve.Tables.Select(b => new Table
                 {
                     id = b.Id,
                     number = b.Number
                 }).ToList(),
-                section = V5.PluginContext.Operations.GetRestaurantSections().FirstOrDefault(b => b.Tables.FirstOrDefault(c => c.Id == a.Tables.FirstOrDefault()?.Id) != null)?.Id ?? Guid.Empty,
-                state = a.Status,
-                order = a.Order?.ToReserveOrder(),
-                client_name = a.Client?.Name ?? ""
+                section = V5.PluginContext.Operations.GetRestaurantSections().FirstOrDefault(b => b.Tables.FirstOrDefault(c => c.Id == reserve.Tables.FirstOrDefault()?.Id) != null)?.Id ?? Guid.Empty,
+                state = reserve.Status,
+                order = reserve.Order?.ToReserveOrder(),
+                client_name = reserve.Client?.Name ?? ""
             };
         }
 
@@ -62,9 +62,9 @@ namespace Brarovo.Front.Api.SylaVia
                 };
                 return res;
             }
-            catch (Exception a)
+            catch (Exception ex)
             {
-                V5.PluginContext.Log.Error(a.ToString());
+                V5.PluginContext.Log.Error(ex.ToString());
                 return null;
             }
         }

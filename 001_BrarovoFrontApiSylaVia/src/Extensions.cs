@@ -10,26 +10,26 @@ namespace Brarovo.Front.Api.SylaVia
   public static class Extensions
   {
     private static readonly PluginLogger _logger = new PluginLogger("Extensions");
-    public static Reserve ToReserve(this Data.Brd.IReserve a)
+    public static Reserve ToReserve(this Data.Brd.IReserve reserve)
     {
-      _logger.Info($"Reserve data: {JsonConvert.SerializeObject(a)}", "ToReserve");
+      _logger.Info($"Reserve data: {JsonConvert.SerializeObject(reserve)}", "ToReserve");
       // Phone is the client's main phone; section is the restaurant section holding the reserve's
       // first table. Order ends up null both when the reserve has none and when ToReserveOrder
       // fails.
       var response = new Reserve
       {
-        iiko_reserve_id = a.Id,
-        comment = a.Comment,
-        duration = a.Duration,
-        guest_count = a.GuestsCount,
-        phone = a.Client?.Phones.FirstOrDefault(b => b.IsMain)?.Value,
-        remind = a.ShouldRemind,
-        started_time = a.EstimatedStartTime,
-        tables = a.Tables.Select(b => new Table { id = b.Id, number = b.Number }).ToList(),
-        section = PluginContext.Operations.GetRestaurantSections().FirstOrDefault(b => b.Tables.FirstOrDefault(c => c.Id == a.Tables.FirstOrDefault()?.Id) != null)?.Id ?? Guid.Empty,
-        state = a.Status,
-        order = a.Order?.ToReserveOrder(),
-        client_name = a.Client?.Name ?? "",
+        iiko_reserve_id = reserve.Id,
+        comment = reserve.Comment,
+        duration = reserve.Duration,
+        guest_count = reserve.GuestsCount,
+        phone = reserve.Client?.Phones.FirstOrDefault(b => b.IsMain)?.Value,
+        remind = reserve.ShouldRemind,
+        started_time = reserve.EstimatedStartTime,
+        tables = reserve.Tables.Select(b => new Table { id = b.Id, number = b.Number }).ToList(),
+        section = PluginContext.Operations.GetRestaurantSections().FirstOrDefault(b => b.Tables.FirstOrDefault(c => c.Id == reserve.Tables.FirstOrDefault()?.Id) != null)?.Id ?? Guid.Empty,
+        state = reserve.Status,
+        order = reserve.Order?.ToReserveOrder(),
+        client_name = reserve.Client?.Name ?? "",
       };
 
       return response;
@@ -86,12 +86,12 @@ namespace Brarovo.Front.Api.SylaVia
           comment = item.Comment?.Comment
         };
 
-        var mofifiers = item.AssignedModifiers;
+        var modifiers = item.AssignedModifiers;
         // Modificators stays null, not an empty list, when an item has no assigned modifiers.
-        if(mofifiers != null && mofifiers.Count > 0)
+        if(modifiers != null && modifiers.Count > 0)
         {
           orderProductItem.modificators = new List<OrderItem>();
-          foreach(var mod in mofifiers)
+          foreach(var mod in modifiers)
           {
             var orderModificatorsItem = new OrderItem
             {

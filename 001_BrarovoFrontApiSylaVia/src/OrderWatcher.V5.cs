@@ -14,9 +14,9 @@ namespace Brarovo.Front.Api.SylaVia
     {
 
         Action<IOrder> Act;
-        public OrderWatcher(Action<IOrder> p)
+        public OrderWatcher(Action<IOrder> callback)
         {
-            Act = p;
+            Act = callback;
         }
 
         public void OnCompleted()

@@ -12,9 +12,9 @@ namespace Brarovo.Front.Api.SylaVia
 
         private readonly Action<IOrder> Act;
 
-        public OrderWatcher(Action<IOrder> p)
+        public OrderWatcher(Action<IOrder> callback)
         {
-            Act = p;
+            Act = callback;
         }
 
         public void OnCompleted()

@@ -12,9 +12,9 @@ namespace Brarovo.Front.Api.SylaVia
     {
 
         Action<Reserve> Act;
-        public ReserveWatcher(Action<Reserve> p)
+        public ReserveWatcher(Action<Reserve> callback)
         {
-            Act = p;
+            Act = callback;
         }
 
         public void OnCompleted()

@@ -14,9 +14,9 @@ namespace Brarovo.Front.Api.SylaVia
 
         private readonly Action<Reserve> Act;
 
-        public ReserveWatcher(Action<Reserve> p)
+        public ReserveWatcher(Action<Reserve> callback)
         {
-            Act = p;
+            Act = callback;
         }
 
         public void OnCompleted()

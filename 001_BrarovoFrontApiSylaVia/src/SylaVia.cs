@@ -179,8 +179,8 @@ namespace Brarovo.Front.Api.SylaVia {
 
                     case "reserveChanged":
                         action.action = "reserveChanged";
-                        var reserve = ((JToken)act.data).ToObject<Reserve>();
-                        var credentials = Brarovo.Front.Api.SylaVia.Helpers.CredentialsHelper.GetCredentials();
+                        var reserve = act.data.ToObject<Reserve>();
+                        var credentials = CredentialsHelper.GetCredentials();
                         // Phone search results are narrowed to a client holding exactly this phone
                         // value. A null phone searches with an empty string.
                         var client = PluginContext.Operations.SearchClients(reserve.phone ?? string.Empty, credentials).FirstOrDefault(a => a.Phones.ToList().Exists(b => b.Value == reserve.phone));
@@ -222,7 +222,7 @@ namespace Brarovo.Front.Api.SylaVia {
                                     PluginContext.Operations.ChangeReserveEstimatedStartTime(reserve.started_time, ir, credentials);
                                     ir = PluginContext.Operations.GetReserveById(ir.Id);
                                 } catch (Exception ex) {
-                                    _logger.ErrorOrder($"Error on change reserve tables", ir?.Order, ex);
+                                    _logger.ErrorOrder("Error on change reserve tables", ir?.Order, ex);
                                     action.error_message = ex.Message;
                                 }
                             }
@@ -239,7 +239,7 @@ namespace Brarovo.Front.Api.SylaVia {
                                 PluginContext.Operations.ChangeReserveGuestsCount(reserve.guest_count, ir, credentials);
                                 ir = PluginContext.Operations.GetReserveById(ir.Id);
                             } catch (Exception ex) {
-                                _logger.ErrorOrder($"Error on change reserve details", ir?.Order, ex);
+                                _logger.ErrorOrder("Error on change reserve details", ir?.Order, ex);
                                 action.error_message = ex.Message;
                             }
                         }
@@ -256,7 +256,7 @@ namespace Brarovo.Front.Api.SylaVia {
                         break;
 
                     case "sendOrder":
-                        var req_order = ((JToken)act.data).ToObject<OrderRecieved>();
+                        var req_order = act.data.ToObject<OrderRecieved>();
                         var order = SendOrder(req_order);
                         action.success = true;
                         action.data = JObject.FromObject(order);
@@ -303,20 +303,19 @@ namespace Brarovo.Front.Api.SylaVia {
             // before products can be attached to it.
             session = PluginContext.Operations.CreateEditSession();
 
-            var new_actual_order = actual_order;
             foreach(var item in order.items) {
                 var product = PluginContext.Operations.GetProductById(item.id);
                 // Every item is attached to the first guest of the order, or to no guest if the
                 // order has none.
-                var action = session.AddOrderProductItem(item.amount, product, new_actual_order, order_guests.FirstOrDefault());
+                var order_item = session.AddOrderProductItem(item.amount, product, actual_order, order_guests.FirstOrDefault());
                 if(!string.IsNullOrEmpty(item.comment))
-                    session.ChangeOrderItemComment(item.comment, new_actual_order, action);
+                    session.ChangeOrderItemComment(item.comment, actual_order, order_item);
                 if(item.simple_modificators != null && item.simple_modificators.Count > 0) {
                     foreach(var mod in item.simple_modificators) {
                         // The incoming modifier amount is divided by the item amount and truncated
                         // to int. For an item amount of 2, a modifier amount of 4 gives 2 per
                         // portion and 3 gives 1.
-                        session.AddOrderModifierItem((int) (mod.amount / item.amount), PluginContext.Operations.GetProductById(mod.id), null, new_actual_order, action);
+                        session.AddOrderModifierItem((int) (mod.amount / item.amount), PluginContext.Operations.GetProductById(mod.id), null, actual_order, order_item);
                     }
                 }
                 if(item.group_modificators != null && item.group_modificators.Count > 0) {
@@ -329,7 +328,7 @@ namespace Brarovo.Front.Api.SylaVia {
                         foreach(var submod in mod.modificators) {
                             // Group modifier amounts are converted the same way as simple ones:
                             // divided by the item amount and truncated.
-                            session.AddOrderModifierItem((int) (submod.amount / item.amount), PluginContext.Operations.GetProductById(submod.id), group, new_actual_order, action);
+                            session.AddOrderModifierItem((int) (submod.amount / item.amount), PluginContext.Operations.GetProductById(submod.id), group, actual_order, order_item);
                         }
                     }
                 }
@@ -345,7 +344,7 @@ namespace Brarovo.Front.Api.SylaVia {
                     // and the order is kept without a discount.
                     var discount_card = PluginContext.Operations.GetDiscountCards().FirstOrDefault(a => a.CardNumber == order.discount_card);
                     if(discount_card == null) {
-                        _logger.InfoOrder($"There is no card", actual_order);
+                        _logger.InfoOrder("There is no card", actual_order);
                     } else {
                         // The order is read again because the submit above has changed it since
                         // actual_order was taken.
@@ -353,7 +352,7 @@ namespace Brarovo.Front.Api.SylaVia {
                     }
                 }
             } catch (Exception ex) {
-                _logger.ErrorOrder($"Error on submit order changes", actual_order, ex);
+                _logger.ErrorOrder("Error on submit order changes", actual_order, ex);
                 if(!order.id.HasValue)
                     PluginContext.Operations.DeleteOrder(PluginContext.Operations.GetOrderById(actual_order.Id), credentials);
                 throw new Exception($"Невозможно создать заказ. Описание ошибки: {ex.ToString()}");
@@ -364,7 +363,7 @@ namespace Brarovo.Front.Api.SylaVia {
             // Binding happens only after items and discount are in place. A failure here
             // propagates without deleting the order.
             if(reserve != null) {
-                _logger.InfoOrder($"Bind reserve to order", res_order);
+                _logger.InfoOrder("Bind reserve to order", res_order);
                 PluginContext.Operations.BindReserveToOrder(reserve, res_order, credentials);
             }
             return ToCompasOrder(res_order);

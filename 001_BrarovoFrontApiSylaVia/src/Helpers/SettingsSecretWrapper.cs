@@ -9,7 +9,7 @@ namespace Brarovo.Front.Api.SylaVia.Helpers
         /// <summary>
         /// Falls back to DefaultPin when pin_code is null, empty or only whitespace.
         /// </summary>
-        public static string Pin => WithDefault(Settings.Default.pin_code, SettingsSecretWrapper.DefaultPin);
+        public static string Pin => WithDefault(Settings.Default.pin_code, DefaultPin);
         // Вспомогательный метод
         private static string WithDefault(string value, string defaultValue)
         {
